@@ -49,6 +49,7 @@ namespace Sunisoft.IrisSkin
 
             foreach (string progid in progids)
             {
+                DTE dte = null;
                 try
                 {
                     sPath = System.Windows.Forms.Application.StartupPath + @"\IrisSkin.dll";
@@ -67,7 +68,7 @@ namespace Sunisoft.IrisSkin
 
                     // An instance that is not a DTE gives null, and that version is passed over
                     // without Quit.
-                    DTE dte = Activator.CreateInstance(type) as DTE;
+                    dte = Activator.CreateInstance(type) as DTE;
 
                     if (dte != null)
                     {
@@ -127,6 +128,10 @@ namespace Sunisoft.IrisSkin
                 {
                     // A failure affects only this version; the loop moves on to the next.
                     Console.WriteLine("Error when add component to toolbox window\r\nError message: {0}", e.Message);
+                    if (dte != null)
+                    {
+                        dte.Application.Quit();
+                    }
                 }
             }
 
@@ -148,13 +153,14 @@ namespace Sunisoft.IrisSkin
 
             foreach (string progid in progids)
             {
+                DTE dte = null;
                 try
                 {
                     Type type = Type.GetTypeFromProgID(progid);
 
                     if (type == null) continue;
 
-                    DTE dte = Activator.CreateInstance(type) as DTE;
+                    dte = Activator.CreateInstance(type) as DTE;
 
                     if (dte != null)
                     {
@@ -197,9 +203,16 @@ namespace Sunisoft.IrisSkin
                         dte.Application.Quit();
                     }
                 }
-                catch { }
+                catch (Exception e)
+                {
+                    Console.WriteLine("Error when remove component from toolbox window\r\nError message: {0}", e.Message);
+                    if (dte != null)
+                    {
+                        dte.Application.Quit();
+                    }
+                }
             }
-            // Printed even when every version failed, since errors here are dropped silently.
+            // Printed even when every version failed; each failure is reported above.
             Console.WriteLine("Unregistering finished");
         }
 
